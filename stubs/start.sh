@@ -16,7 +16,7 @@ cat > ~/.mono/registry/CurrentUser/software/valdeto/valdetoerone/values.xml <<XM
 XML
 python3 stubs/update-server.py run/release 2.0.0.0 "$port" &
 server=$!
-trap 'kill $server' EXIT
+trap 'kill $server 2>/dev/null' EXIT
 sleep 1
 (cd run/app && mono ValdeToerOne.exe)
 wait
