@@ -27,7 +27,7 @@ namespace DOneUpdater
             get
             {
                 string specialData = string.Empty;
-                string serverURL = "http://updates.example/";
+                string serverURL = "https://updates.example/";
                 string updaterVersion = "2";
 
                 if (RegistryKeyExists(Registry.CurrentUser, RegistryRoot))
@@ -448,7 +448,11 @@ namespace DOneUpdater
             {
                 foreach (var file in files)
                 {
-                    file.Backup();
+                    if (!file.Backup())
+                    {
+                        return false;
+                    }
+
                     Program.AdvanceProgress();
                 }
             }
@@ -504,13 +508,13 @@ namespace DOneUpdater
 
                     if (string.IsNullOrEmpty(components[0]) || string.IsNullOrEmpty(components[1]) || string.IsNullOrEmpty(components[2]))
                     {
-                        files.Clear();
+                        Dispose();
                         return false;
                     }
 
                     if (components[0].Contains(":") || components[0].Contains("..") || components[0].StartsWith("\\") || components[0].StartsWith("/"))
                     {
-                        files.Clear();
+                        Dispose();
                         return false;
                     }
 
@@ -524,7 +528,7 @@ namespace DOneUpdater
             }
             catch
             {
-                files.Clear();
+                Dispose();
                 return false;
             }
 

@@ -164,7 +164,7 @@ namespace DOneUpdater.Tests
         [Fact]
         public void BetaSettingsChangeTheServerAddress()
         {
-            const string plain = "http://updates.example/main.php?module=checkversion2&version={0}&key=YOUR_API_KEY&type={1}";
+            const string plain = "https://updates.example/main.php?module=checkversion2&version={0}&key=YOUR_API_KEY&type={1}";
             Assert.Equal(plain, Program.UpdateServerURL);
 
             using (var key = Registry.CurrentUser.CreateSubKey(RegistryRoot))
