@@ -492,14 +492,14 @@ namespace DOneUpdater
 
                 var lines = data.Split('\n');
 
-                foreach (var L in lines)
+                foreach (var line in lines)
                 {
-                    if (L.Trim().Equals("OK"))
+                    if (line.Trim().Equals("OK"))
                     {
                         break;
                     }
 
-                    var components = L.Split('\t');
+                    var components = line.Split('\t');
 
                     if (components.Length != 3)
                     {
