@@ -158,10 +158,8 @@ namespace DOneUpdater
 
         internal static int GetProgress()
         {
-            var num = 0;
             lock (Locker)
-                num = Progress;
-            return num;
+                return Progress;
         }
 
         internal static void AdvanceProgress()
