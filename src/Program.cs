@@ -125,7 +125,7 @@ namespace DOneUpdater
                     return;
                 }
 
-                System.Threading.Thread.Sleep(250);
+                Thread.Sleep(250);
 
                 if (!Worker.Download())
                 {
@@ -135,7 +135,7 @@ namespace DOneUpdater
                     return;
                 }
 
-                System.Threading.Thread.Sleep(250);
+                Thread.Sleep(250);
 
                 if (!Worker.ApplyUpdate())
                 {
